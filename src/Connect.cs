@@ -150,7 +150,7 @@ namespace CalviVik
                 // Outlook açıkken modal dialog aç
                 string password;
                 int expiresHours;
-                using (var form = new PasswordForm())
+                using (var form = new SetPasswordForm())
                 {
                     if (form.ShowDialog() != DialogResult.OK) return;
                     password = form.Password;
@@ -284,7 +284,7 @@ namespace CalviVik
 
                 // Modal şifre formu
                 string password;
-                using (var form = new PasswordForm())
+                using (var form = new SetPasswordForm())
                 {
                     if (form.ShowDialog() != DialogResult.OK) return;
                     password = form.Password;
@@ -325,7 +325,7 @@ namespace CalviVik
                 };
 
                 // Outlook açıkken doğrudan göster (MessageBox yerine)
-                var decryptForm = new DecryptForm(decodedBody, files, replyAction);
+                var decryptForm = new DecryptedMessageForm(decodedBody, files, replyAction);
                 decryptForm.Show(); // modal değil — Outlook penceresini bloklamaz
             }
             catch (System.Exception ex)

@@ -12,7 +12,7 @@ namespace CalviVik
     // ═══════════════════════════════════════════════════════
     // Şifreleme — şifre + süre sor
     // ═══════════════════════════════════════════════════════
-    public class PasswordForm : Form
+    public class SetPasswordForm : Form
     {
         private TextBox txtPassword;
         private TextBox txtPasswordConfirm;
@@ -22,7 +22,7 @@ namespace CalviVik
         public string Password    { get; private set; }
         public int    ExpiresHours { get; private set; }
 
-        public PasswordForm()
+        public SetPasswordForm()
         {
             this.Text            = "Quaroto - Şifre Belirle";
             this.Size            = new System.Drawing.Size(380, 280);
@@ -104,6 +104,8 @@ namespace CalviVik
                   BackColor = System.Drawing.Color.FromArgb(30, 41, 59), ForeColor = System.Drawing.Color.White },
                 btnOk, btnCancel, lblError
             });
+            // Süre kutusu, üstüne taşan etiketin önünde dursun
+            nudHours.BringToFront();
 
             btnOk.Click += (s, e) =>
             {
@@ -132,9 +134,9 @@ namespace CalviVik
     // ═══════════════════════════════════════════════════════
     // Şifre çözülmüş mesajı inceleme formu — 3 seçenek
     // ═══════════════════════════════════════════════════════
-    public class DecryptForm : Form
+    public class DecryptedMessageForm : Form
     {
-        public DecryptForm(string body, List<DecryptedFile> files, Action replyAction)
+        public DecryptedMessageForm(string body, List<DecryptedFile> files, Action replyAction)
         {
             this.Text            = "Quaroto - Çözülmüş Mesaj";
             this.Size            = new System.Drawing.Size(560, 560);

@@ -17,7 +17,7 @@ namespace CalviVik
     public static class LicenseManager
     {
         private const string RegPath    = @"Software\QuarotoAddin";
-        private const string ApiBase    = "http://fs.securetransfer.example";
+        private static string ApiBase => Environment.GetEnvironmentVariable("LICENSE_API_BASE") ?? "http://fs.securetransfer.example";
         private const int    GraceDays  = 7;
 
         // ── Cihaz ID ─────────────────────────────────────────────────────

@@ -17,7 +17,7 @@ namespace CalviVik
         /// cancelled, and the await then throws.
         /// </summary>
         private static readonly HttpClient _http;
-        private const string ApiBase = "https://files.securemail.example";
+        private static string ApiBase => Environment.GetEnvironmentVariable("TRANSFER_API_BASE") ?? "https://files.securemail.example";
         private const string Boundary = "QuarotoBoundary123456";
 
         static QuarotoClient()
