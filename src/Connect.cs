@@ -321,7 +321,11 @@ namespace CalviVik
                         var reply = capturedMail.Reply();
                         reply.Display();
                     }
-                    catch { }
+                    catch (System.Exception ex)
+                    {
+                        MessageBox.Show("Yanıt penceresi açılamadı:\n" + ex.Message, "Quaroto",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
                 };
 
                 // Outlook açıkken doğrudan göster (MessageBox yerine)

@@ -79,7 +79,13 @@ namespace CalviVik
                 if (sfd.ShowDialog() == DialogResult.OK)
                 {
                     // The chosen path is overwritten; SaveFileDialog asks first by default.
-                    File.WriteAllBytes(sfd.FileName, file.Data);
+                    try { File.WriteAllBytes(sfd.FileName, file.Data); }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Kaydetme hatası:\n" + ex.Message, "Quaroto",
+                            MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                     MessageBox.Show($"Kaydedildi: {sfd.FileName}", "Quaroto",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }

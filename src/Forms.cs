@@ -276,7 +276,11 @@ namespace CalviVik
 
                     ((Microsoft.Office.Interop.Outlook._MailItem)mail).Display(System.Type.Missing);
                 }
-                catch { }
+                catch (System.Exception ex)
+                {
+                    System.Windows.Forms.MessageBox.Show("İletme penceresi açılamadı:\n" + ex.Message,
+                        "Quaroto", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                }
             };
 
             // Eki kaydet
@@ -285,9 +289,16 @@ namespace CalviVik
                 using (var dlg = new System.Windows.Forms.FolderBrowserDialog())
                 {
                     if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-                    ExportFiles(files, dlg.SelectedPath);
+                    int saved;
+                    try { saved = ExportFiles(files, dlg.SelectedPath); }
+                    catch (System.Exception ex)
+                    {
+                        System.Windows.Forms.MessageBox.Show("Kaydetme hatası:\n" + ex.Message,
+                            "Quaroto", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                        return;
+                    }
                     System.Windows.Forms.MessageBox.Show(
-                        files.Count + " dosya kaydedildi:\n" + dlg.SelectedPath,
+                        saved + " dosya kaydedildi:\n" + dlg.SelectedPath,
                         "Quaroto", System.Windows.Forms.MessageBoxButtons.OK,
                         System.Windows.Forms.MessageBoxIcon.Information);
                 }
@@ -311,8 +322,10 @@ namespace CalviVik
             this.Controls.Add(btnPanel);
         }
 
-        private void ExportFiles(List<DecryptedFile> files, string folder)
+        // Yazılan dosya sayısını döner; boş veya adı kullanılamayan ekler atlanır
+        private int ExportFiles(List<DecryptedFile> files, string folder)
         {
+            int saved = 0;
             string baseDir = System.IO.Path.GetFullPath(folder);
             if (!baseDir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
                 baseDir += System.IO.Path.DirectorySeparatorChar;
@@ -325,7 +338,9 @@ namespace CalviVik
                 string target = System.IO.Path.GetFullPath(System.IO.Path.Combine(baseDir, name));
                 if (!target.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase)) continue;
                 File.WriteAllBytes(target, f.Data);
+                saved++;
             }
+            return saved;
         }
     }
 }

@@ -159,11 +159,15 @@ namespace CalviVik
                         if (objStart < 0) break;
                         
                         // Counting braces finds the close matching each object's opening brace, so
-                        // a nested object stays inside one slice.
+                        // a nested object stays inside one slice. Braces inside a string, such as a
+                        // file name, don't count.
                         int braceCount = 0;
+                        bool inString = false;
                         int objEnd = objStart;
                         for (int i = objStart; i < arr.Length; i++)
                         {
+                            if (inString) { if (arr[i] == '\\') i++; else if (arr[i] == '"') inString = false; continue; }
+                            if (arr[i] == '"') inString = true;
                             if (arr[i] == '{') braceCount++;
                             if (arr[i] == '}') { braceCount--; if (braceCount == 0) { objEnd = i; break; } }
                         }

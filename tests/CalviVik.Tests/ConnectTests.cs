@@ -140,18 +140,25 @@ namespace CalviVik.Tests
             Assert.Equal("Merhaba Ayşe,\nteklif ektedir.", Support.All(window).OfType<TextBox>().Single().Text);
             Assert.Equal(new[] { "teklif.pdf", "veri.bin" }, Support.All(window).OfType<ListBox>().Single().Items.Cast<string>());
 
-            string folder = Support.NewFolder();
             var messages = new List<string>();
-            Support.Answering(() => Support.Find<Button>(window, "Eki Masaüstüne Kaydet").PerformClick(),
-                ("Browse For Folder", dialog =>
-                {
-                    Support.Field<FolderBrowserDialog>(dialog, "owner").SelectedPath = folder;
-                    dialog.DialogResult = DialogResult.OK;
-                }),
-                ("Quaroto", Read(messages)));
+            void SaveInto(string folder) =>
+                Support.Answering(() => Support.Find<Button>(window, "Eki Masaüstüne Kaydet").PerformClick(),
+                    ("Browse For Folder", dialog =>
+                    {
+                        Support.Field<FolderBrowserDialog>(dialog, "owner").SelectedPath = folder;
+                        dialog.DialogResult = DialogResult.OK;
+                    }),
+                    ("Quaroto", Read(messages)));
+            // A folder that already holds a folder of an attachment's name can't take the file.
+            string taken = Support.NewFolder();
+            Directory.CreateDirectory(Path.Combine(taken, "teklif.pdf"));
+            SaveInto(taken);
+            string folder = Support.NewFolder();
+            SaveInto(folder);
+            Assert.StartsWith("Kaydetme hatası:\n", messages[0]);
             Assert.Equal(Pdf, File.ReadAllBytes(Path.Combine(folder, "teklif.pdf")));
             Assert.Equal(Binary, File.ReadAllBytes(Path.Combine(folder, "veri.bin")));
-            Assert.Equal("2 dosya kaydedildi:\n" + folder, messages.Single());
+            Assert.Equal("2 dosya kaydedildi:\n" + folder, messages[1]);
 
             Support.Find<Button>(window, "Yanıt Ver").PerformClick();
             Assert.True(window.IsDisposed);
