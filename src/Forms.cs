@@ -274,7 +274,7 @@ namespace CalviVik
                     mail.BodyFormat = Microsoft.Office.Interop.Outlook.OlBodyFormat.olFormatHTML;
                     mail.Body = body;
 
-                    ((Microsoft.Office.Interop.Outlook._MailItem)mail).Display(System.Type.Missing);
+                    mail.Display();
                 }
                 catch (System.Exception ex)
                 {

@@ -53,12 +53,7 @@ namespace Microsoft.Office.Interop.Outlook
         public string SmtpAddress { get; set; }
     }
 
-    public interface _MailItem
-    {
-        void Display(object Modal);
-    }
-
-    public class MailItem : _MailItem
+    public class MailItem
     {
         public string Subject { get; set; }
         public string To { get; set; }
