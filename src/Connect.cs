@@ -172,7 +172,7 @@ namespace CalviVik
                 // Body ve ekleri topla
                 string body = mail.Body ?? string.Empty;
 
-                var files = new List<(string name, string type, byte[] data)>();
+                var files = new List<(string name, string mimeType, byte[] data)>();
 
                 foreach (Attachment att in mail.Attachments)
                 {
@@ -313,12 +313,11 @@ namespace CalviVik
                 }
 
                 // Yanıtla callback (UI thread'de çalışacak)
-                MailItem capturedMail = mail;
                 System.Action replyAction = () =>
                 {
                     try
                     {
-                        var reply = capturedMail.Reply();
+                        var reply = mail.Reply();
                         reply.Display();
                     }
                     catch (System.Exception ex)
